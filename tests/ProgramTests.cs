@@ -85,6 +85,7 @@ namespace TordaLin.Win32.Tests
             Process program = start(args);
             String output = program.StandardOutput.ReadToEnd();
             Assert.True(program.WaitForExit(30000));
+            Assert.Equal(0, program.ExitCode);
             return output;
         }
 
