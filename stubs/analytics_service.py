@@ -20,24 +20,28 @@ def new_session(user, query):
     return "Session %d opened" % session_count
 
 
+def latest_open_session(user):
+    open_sessions = [s for s in sessions.get(user, []) if s["open"]]
+    return open_sessions[-1] if open_sessions else None
+
+
 def add_event(user, query):
     pairs, index = [], 1
     while "param%dName" % index in query:
         pairs.append("%s=%s" % (query["param%dName" % index], query.get("param%dValue" % index, "")))
         index += 1
     event = "Event %s [%s]" % (query.get("name", ""), ", ".join(pairs))
-    open_sessions = [s for s in sessions.get(user, []) if s["open"]]
-    if not open_sessions:
+    session = latest_open_session(user)
+    if session is None:
         return event + " not recorded: no open session"
-    open_sessions[-1]["events"].append(event)
-    return "%s added to session %d" % (event, open_sessions[-1]["number"])
+    session["events"].append(event)
+    return "%s added to session %d" % (event, session["number"])
 
 
 def close_latest_session(user, query):
-    open_sessions = [s for s in sessions.get(user, []) if s["open"]]
-    if not open_sessions:
+    session = latest_open_session(user)
+    if session is None:
         return "No open session"
-    session = open_sessions[-1]
     session["open"] = False
     return "Session %d closed with %d events" % (session["number"], len(session["events"]))
 
