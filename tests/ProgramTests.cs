@@ -58,11 +58,11 @@ namespace TordaLin.Win32.Tests
 
     public class ProgramTests : IClassFixture<AnalyticsServiceStub>
     {
-        private readonly AnalyticsServiceStub stub;
+        private String proxy;
 
         public ProgramTests(AnalyticsServiceStub stub)
         {
-            this.stub = stub;
+            this.proxy = stub.Proxy;
         }
 
         private Process start(params String[] args)
@@ -76,7 +76,7 @@ namespace TordaLin.Win32.Tests
             {
                 info.ArgumentList.Add(arg);
             }
-            info.Environment["http_proxy"] = stub.Proxy;
+            info.Environment["http_proxy"] = proxy;
             return Process.Start(info);
         }
 
@@ -112,6 +112,20 @@ namespace TordaLin.Win32.Tests
         public void AddEventWithoutANameSendsNothing()
         {
             Assert.Equal("", run("noname", "1.0", "pc", "AddEvent"));
+        }
+
+        [Fact]
+        public void AddEventReportsAServiceThatCannotBeReached()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            proxy = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Process program = start("down", "1.0", "pc", "AddEvent", "Jump");
+            Assert.StartsWith("Connection refused", program.StandardOutput.ReadToEnd());
+            Assert.True(program.WaitForExit(30000));
+            Assert.Equal(1, program.ExitCode);
         }
 
         [Fact]

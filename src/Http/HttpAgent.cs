@@ -13,14 +13,22 @@ namespace TordaLin.Win32.Http
 
         public string HttpGet(Uri url)
         {
-            WebClient c = new WebClient();
+            using WebClient c = new WebClient();
             String toReturn = "";
             bool isFinished = false;
 
             c.DownloadStringCompleted += delegate(object sender, DownloadStringCompletedEventArgs e)
             {
-                toReturn = e.Result;
-                Console.WriteLine(toReturn);
+                if (e.Error != null)
+                {
+                    Console.WriteLine(e.Error.Message);
+                    Environment.ExitCode = 1;
+                }
+                else
+                {
+                    toReturn = e.Result;
+                    Console.WriteLine(toReturn);
+                }
                 isFinished = true;
             };
 
