@@ -16,10 +16,7 @@ namespace TordaLin.Win32.Tests
 
         public AnalyticsServiceStub()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
 
             String root = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs")))
@@ -47,6 +44,15 @@ namespace TordaLin.Win32.Tests
                     Thread.Sleep(100);
                 }
             }
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()
@@ -117,11 +123,7 @@ namespace TordaLin.Win32.Tests
         [Fact]
         public void AddEventReportsAServiceThatCannotBeReached()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            proxy = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
+            proxy = "http://127.0.0.1:" + AnalyticsServiceStub.FreePort();
             Process program = start("down", "1.0", "pc", "AddEvent", "Jump");
             Assert.StartsWith("Connection refused", program.StandardOutput.ReadToEnd());
             Assert.True(program.WaitForExit(30000));
